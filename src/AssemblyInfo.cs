@@ -9,3 +9,5 @@ using System.Reflection;
 [assembly: AssemblyTrademark ("")]
 [assembly: AssemblyCulture ("")]
 [assembly: AssemblyVersion ("9.4.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo ("ScreenTransfer.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo ("Viewer")]

@@ -9,8 +9,8 @@ using Microsoft.Win32;
 using System.Threading;
 using System.Diagnostics;
 using ScreenTransfer;
-using Input;
-using Common;
+using static ScreenTransfer.Input;
+using static ScreenTransfer.Common;
 using Microsoft.DirectX.Direct3D;
 using PresentParameters = Microsoft.DirectX.Direct3D.PresentParameters;
 using Device = Microsoft.DirectX.Direct3D.Device;
@@ -1268,7 +1268,7 @@ namespace ScreenTransfer
         void ScreenView_VMouseWheel(object sender, MouseEventArgs e)
         {
             // Delta goes as mouseData, with its sign and size as Windows Forms reports them.
-            MouseAddInput((int)MouseFlag.MOUSEEVENTF_WHEEL, e, e.Delta);
+            MouseAddInput((int)Input.MOUSEEVENTF_WHEEL, e, e.Delta);
         }
 
         /// <summary>
@@ -1284,23 +1284,23 @@ namespace ScreenTransfer
             switch(e.Button)
             {
                 case MouseButtons.Left:
-                    inputType = (int)MouseFlag.MOUSEEVENTF_LEFTUP;
+                    inputType = (int)Input.MOUSEEVENTF_LEFTUP;
                     break;
                 case MouseButtons.Right:
-                    inputType = (int)MouseFlag.MOUSEEVENTF_RIGHTUP;
+                    inputType = (int)Input.MOUSEEVENTF_RIGHTUP;
                     break;
                 case MouseButtons.Middle:
-                    inputType = (int)MouseFlag.MOUSEEVENTF_MIDDLEUP;
+                    inputType = (int)Input.MOUSEEVENTF_MIDDLEUP;
                     break;
                 case MouseButtons.XButton1:
                     // For X buttons, mouseData carries 1 or 2 to name the button, as Win32 expects
                     // with MOUSEEVENTF_XUP and MOUSEEVENTF_XDOWN.
                     input = 1;
-                    inputType = (int)MouseFlag.MOUSEEVENTF_XUP;
+                    inputType = (int)Input.MOUSEEVENTF_XUP;
                     break;
                 case MouseButtons.XButton2:
                     input = 2;
-                    inputType = (int)MouseFlag.MOUSEEVENTF_XUP;
+                    inputType = (int)Input.MOUSEEVENTF_XUP;
                     break;
                 default:
                     return;
@@ -1321,22 +1321,22 @@ namespace ScreenTransfer
             switch(e.Button)
             {
                 case MouseButtons.Left:
-                    inputType = (int)MouseFlag.MOUSEEVENTF_LEFTDOWN;
+                    inputType = (int)Input.MOUSEEVENTF_LEFTDOWN;
                     break;
                 case MouseButtons.Right:
-                    inputType = (int)MouseFlag.MOUSEEVENTF_RIGHTDOWN;
+                    inputType = (int)Input.MOUSEEVENTF_RIGHTDOWN;
                     break;
                 case MouseButtons.Middle:
-                    inputType = (int)MouseFlag.MOUSEEVENTF_MIDDLEDOWN;
+                    inputType = (int)Input.MOUSEEVENTF_MIDDLEDOWN;
                     break;
                 case MouseButtons.XButton1:
                     // Same X button encoding as in MouseUp.
                     input = 1;
-                    inputType = (int)MouseFlag.MOUSEEVENTF_XDOWN;
+                    inputType = (int)Input.MOUSEEVENTF_XDOWN;
                     break;
                 case MouseButtons.XButton2:
                     input = 2;
-                    inputType = (int)MouseFlag.MOUSEEVENTF_XDOWN;
+                    inputType = (int)Input.MOUSEEVENTF_XDOWN;
                     break;
                 default:
                     return;
@@ -1366,7 +1366,7 @@ namespace ScreenTransfer
                     BeginMouseMove = dtNow;
                     pointPrevMove = e.Location;
 
-                    MouseAddInput((int)MouseFlag.MOUSEEVENTF_MOVE, e, 0);
+                    MouseAddInput((int)Input.MOUSEEVENTF_MOVE, e, 0);
                 }
             }
         }
@@ -1378,7 +1378,7 @@ namespace ScreenTransfer
         /// <param name="e"></param>
         void ScreenView_KeyUp(object sender, KeyEventArgs e)
         {
-            KeyboardAddInput((int)KeyboardFlag.KEYEVENTF_KEYUP, e);
+            KeyboardAddInput((int)Input.KEYEVENTF_KEYUP, e);
         }
 
         /// <summary>

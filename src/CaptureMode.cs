@@ -1,0 +1,7 @@
+namespace ScreenTransfer
+{
+    public enum CaptureMode
+    {
+        GDI = 0
+    }
+}
