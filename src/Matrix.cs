@@ -44,12 +44,12 @@ namespace ScreenTransfer
         }
 
         /// <summary>
-        /// Only the first mColumns rows are checked, which for an (n + m) by n matrix are the n
-        /// data rows.
+        /// Every row is checked, the n data rows and the m redundancy rows of an (n + m) by n
+        /// matrix alike.
         /// </summary>
         public static bool CheckMatrix(Matrix m)
         {
-            for (int i = 0; i < m.mColumns; i++)
+            for (int i = 0; i < m.mMatrix.Length; i++)
             {
                 int j = 0;
                 for (; j < m.mMatrix[i].Length; j++)
@@ -172,7 +172,7 @@ namespace ScreenTransfer
 
             // Before eliminating below row k, rows from k down are reordered by pivot value; the
             // comparison is numeric, not a field property.
-            for (int k = 0; k < n - 1; k++)
+            for (int k = 0; k < n; k++)
             {
                 for (int i1 = k; i1 < n; i1++)
                 {
@@ -200,8 +200,8 @@ namespace ScreenTransfer
                         m1[i1 + 1][j] = (ushort)(m1[i1 + 1][j] ^ GFArithmetics.Multiply(t, m1[k][j]));
                     }
                 }
-                // A zero pivot after elimination means the matrix is singular; the last pivot is
-                // not checked in this loop.
+                // A zero pivot after elimination means the matrix is singular; the loop runs to the
+                // last pivot so that one is checked too.
                 if (m1[k][k] == 0)
                 {
                     throw new System.InvalidOperationException("There is no inverse matrix of this matrix.");
