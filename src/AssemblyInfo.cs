@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 [assembly: AssemblyTitle ("ScreenTransfer")]
 [assembly: AssemblyDescription ("")]
@@ -9,5 +10,5 @@ using System.Reflection;
 [assembly: AssemblyTrademark ("")]
 [assembly: AssemblyCulture ("")]
 [assembly: AssemblyVersion ("9.4.0.0")]
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo ("ScreenTransfer.Tests")]
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo ("Viewer")]
+[assembly: InternalsVisibleTo ("ScreenTransfer.Tests")]
+[assembly: InternalsVisibleTo ("Viewer")]
