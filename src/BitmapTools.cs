@@ -129,14 +129,14 @@ namespace ScreenTransfer
           return;
         }
 
-        // aix[d] is the step taken after pixel d. For xs 1.5, aix[1] = (int)1.5 - (int)0 = 1 and
-        // aix[2] = (int)3.0 - (int)1.5 = 2. Over a row, these steps add up to (int)(d * xs).
+        // aix[d] is the step taken after pixel d. For xs 1.5, aix[0] = (int)1.5 - (int)0 = 1 and
+        // aix[1] = (int)3.0 - (int)1.5 = 2. Over a row, these steps add up to (int)(d * xs).
         aix = new int[width]; // width values - we have maximum width values
         // Precalculate the x offsets.
         aix[0] = xratio;
         for (ii = 1; ii < width; ii++)
         {
-          aix[ii] = (int)(ii * xs) - (int)((ii - 1) * xs);
+          aix[ii] = (int)((ii + 1) * xs) - (int)(ii * xs);
         }
 
         for (i = 0; i < height; i++)
@@ -193,7 +193,7 @@ namespace ScreenTransfer
         aix[0] = xratio * 3;
         for (ii = 1; ii < width; ii++)
         {
-          aix[ii] = (int)(ii * xs) * 3 - (int)((ii - 1) * xs) * 3;
+          aix[ii] = (int)((ii + 1) * xs) * 3 - (int)(ii * xs) * 3;
         }
 
         for (i = 0; i < height; i++)
@@ -244,7 +244,7 @@ namespace ScreenTransfer
         aix[0] = xratio * 3;
         for (ii = 1; ii < width; ii++)
         {
-          aix[ii] = (int)(ii * xs) * 3 - (int)((ii - 1) * xs) * 3;
+          aix[ii] = (int)((ii + 1) * xs) * 3 - (int)(ii * xs) * 3;
         }
 
         for (i = 0; i < height; i++)
@@ -793,9 +793,9 @@ namespace ScreenTransfer
         {
           d = j * xd;
           // f weights the upper source row and 1 - f the row below. The weights come from the
-          // ceiling of the exact position. For example, e = 2.5 gives 0.5 each.
-          f = Math.Ceiling(e) - e;
-          double f2 = Math.Ceiling(d) - d;
+          // fractional part of the exact position. For example, e = 2.5 gives 0.5 each.
+          f = 1 - (e - Math.Floor(e));
+          double f2 = 1 - (d - Math.Floor(d));
 
           int bb1 = 0;
 

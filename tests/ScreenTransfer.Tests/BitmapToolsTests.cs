@@ -27,7 +27,7 @@ namespace ScreenTransfer.Tests
 
         static int Rgb(RawBitmap b, int x, int y)
         {
-            return Marshal.ReadInt32(b.Scan0 + y * b.Stride + x * 4) & 0xFFFFFF;
+            return Marshal.ReadInt32(b.Scan0 + y * b.Stride + x * Image.GetPixelFormatSize(b.PixelFormat) / 8) & 0xFFFFFF;
         }
 
         static int Rgb(int x, int y)
@@ -60,6 +60,22 @@ namespace ScreenTransfer.Tests
                     for (int x = 0; x < 4; x++)
                     {
                         Assert.Equal(Rgb(2 * x, 2 * y), Rgb(half, x, y));
+                    }
+                }
+
+                // 8 into 10: output pixel d reads source pixel (int)(d * 0.8), across and down.
+                foreach (PixelFormat upFormat in new[] { PixelFormat.Format32bppRgb, format })
+                {
+                    using (RawBitmap up = new RawBitmap(10, 10, upFormat))
+                    {
+                        BitmapTools.CopyAndResizeBitmap(source, up, new Rectangle(0, 0, 10, 10));
+                        for (int y = 0; y < 10; y++)
+                        {
+                            for (int x = 0; x < 10; x++)
+                            {
+                                Assert.Equal(Rgb((int)(x * 0.8), (int)(y * 0.8)), Rgb(up, x, y));
+                            }
+                        }
                     }
                 }
             }
@@ -102,6 +118,7 @@ namespace ScreenTransfer.Tests
             using (RawBitmap raw = new RawBitmap(5, 5, PixelFormat.Format32bppArgb))
             using (RawBitmap bilinear = new RawBitmap(2, 2, PixelFormat.Format32bppArgb))
             using (RawBitmap smooth = new RawBitmap(2, 2, PixelFormat.Format32bppArgb))
+            using (RawBitmap wider = new RawBitmap(10, 2, PixelFormat.Format32bppArgb))
             {
                 for (int y = 0; y < 5; y++)
                 {
@@ -115,6 +132,10 @@ namespace ScreenTransfer.Tests
                 // 5 into 2 puts output (1,1) at source (2.5, 2.5): half of each neighbour.
                 BitmapTools.ResizeBitmapBilinear(source, bilinear);
                 Assert.Equal(Color.FromArgb(120, 120, 120).ToArgb() & 0xFFFFFF, Rgb(bilinear, 1, 1));
+                // 5 into 10 across puts output (2,0) at source (1.0, 0.0), a whole position: that
+                // pixel alone.
+                BitmapTools.ResizeBitmapBilinear(source, wider);
+                Assert.Equal(Color.FromArgb(40, 40, 40).ToArgb() & 0xFFFFFF, Rgb(wider, 2, 0));
                 // Output (1,0) averages source (2..3, 0..1).
                 BitmapTools.ShrinkBitmapBy2Smooth((void*)raw.Scan0, raw.Stride, raw.Size, (void*)smooth.Scan0, smooth.Stride, smooth.Size, raw.PixelFormat);
                 Assert.Equal(Color.FromArgb(104, 104, 104).ToArgb() & 0xFFFFFF, Rgb(smooth, 1, 0));
