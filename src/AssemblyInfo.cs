@@ -11,4 +11,3 @@ using System.Runtime.CompilerServices;
 [assembly: AssemblyCulture ("")]
 [assembly: AssemblyVersion ("9.4.0.0")]
 [assembly: InternalsVisibleTo ("ScreenTransfer.Tests")]
-[assembly: InternalsVisibleTo ("Viewer")]

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Windows.Forms;
 using ScreenTransfer;
 
@@ -15,9 +14,7 @@ namespace Viewer
         [STAThread]
         static void Main(string[] args)
         {
-            Bitmap picture = new Bitmap(Image.FromFile(args[0]));
-            RawBitmap frame = new RawBitmap(picture.Width, picture.Height, PixelFormat.Format32bppRgb);
-            BitmapTools.CopyAndResizeBitmap(picture, frame, new Rectangle(0, 0, picture.Width, picture.Height));
+            RawBitmap frame = new RawBitmap(new Bitmap(Image.FromFile(args[0])));
 
             Form form = new Form() { Text = "Viewer - " + args[0], ClientSize = new Size(800, 600) };
             ScreenView view = new ScreenView() { Dock = DockStyle.Fill };

@@ -16,7 +16,7 @@ namespace ScreenTransfer.Tests
         /// </summary>
         class InputView : ScreenView
         {
-            public void Move(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
+            public void MoveMouse(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
             public void Down(MouseButtons b, int x, int y) { OnMouseDown(new MouseEventArgs(b, 1, x, y, 0)); }
             public void Up(MouseButtons b, int x, int y) { OnMouseUp(new MouseEventArgs(b, 1, x, y, 0)); }
             public void Wheel(int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 400, 300, delta)); }
@@ -108,7 +108,7 @@ namespace ScreenTransfer.Tests
                 view.CaptureInputs = true;
                 // Moves within 50 ms of the last one are dropped.
                 Thread.Sleep(60);
-                view.Move(400, 300);
+                view.MoveMouse(400, 300);
                 view.Down(MouseButtons.Left, 400, 300);
                 view.Up(MouseButtons.XButton2, 0, 0);
                 view.Wheel(-120);
@@ -135,7 +135,7 @@ namespace ScreenTransfer.Tests
 
                 view.CaptureInputs = false;
                 Thread.Sleep(60);
-                view.Move(100, 100);
+                view.MoveMouse(100, 100);
                 view.KeyDownUp(Keys.B);
                 view.LoseFocus();
                 Assert.Empty(view.GetInputs());
