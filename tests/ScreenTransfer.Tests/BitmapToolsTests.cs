@@ -12,7 +12,7 @@ namespace ScreenTransfer.Tests
         /// <summary>
         /// Each pixel's colour names its place: red is x, green is y.
         /// </summary>
-        static Bitmap Numbered(int width, int height, PixelFormat format)
+        internal static Bitmap Numbered(int width, int height, PixelFormat format)
         {
             Bitmap b = new Bitmap(width, height, format);
             for (int y = 0; y < height; y++)
@@ -25,12 +25,12 @@ namespace ScreenTransfer.Tests
             return b;
         }
 
-        static int Rgb(RawBitmap b, int x, int y)
+        internal static int Rgb(RawBitmap b, int x, int y)
         {
             return Marshal.ReadInt32(b.Scan0 + y * b.Stride + x * Image.GetPixelFormatSize(b.PixelFormat) / 8) & 0xFFFFFF;
         }
 
-        static int Rgb(int x, int y)
+        internal static int Rgb(int x, int y)
         {
             return Color.FromArgb(x, y, 9).ToArgb() & 0xFFFFFF;
         }

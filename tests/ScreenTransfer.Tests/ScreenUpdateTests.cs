@@ -91,24 +91,16 @@ namespace ScreenTransfer.Tests
         [InlineData(6, 4)]
         public void ABlockIsScaledFromItsCompressedToItsDrawnSize(int compressed, int drawn)
         {
-            using (RawBitmap source = new RawBitmap(compressed, compressed, PixelFormat.Format32bppRgb))
+            using (RawBitmap source = new RawBitmap(BitmapToolsTests.Numbered(compressed, compressed, PixelFormat.Format32bppRgb)))
             using (RawBitmap screen = new RawBitmap(drawn, drawn, PixelFormat.Format32bppRgb))
             {
-                // Red is the source column, green the source row.
-                for (int y = 0; y < compressed; y++)
-                {
-                    for (int x = 0; x < compressed; x++)
-                    {
-                        Marshal.WriteInt32(source.Scan0 + y * source.Stride + x * 4, x << 16 | y << 8);
-                    }
-                }
                 ScreenUpdate.DrawChanges(source, screen, new[] { 1 }, compressed, drawn);
                 double scale = (double)compressed / drawn;
                 for (int y = 0; y < drawn; y++)
                 {
                     for (int x = 0; x < drawn; x++)
                     {
-                        Assert.Equal((int)(x * scale) << 16 | (int)(y * scale) << 8, Marshal.ReadInt32(screen.Scan0 + y * screen.Stride + x * 4));
+                        Assert.Equal(BitmapToolsTests.Rgb((int)(x * scale), (int)(y * scale)), BitmapToolsTests.Rgb(screen, x, y));
                     }
                 }
             }
