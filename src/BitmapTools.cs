@@ -120,8 +120,8 @@ namespace ScreenTransfer
           // We only need to copy the memory source.width merged with b's stride
           int bstride = b.Stride >> 2;
           int astride = a.Stride >> 2;
-          // MemCpy takes a byte count, so this is 4 bytes per destination pixel.
-          int size = destination.Width * 4;
+          // MemCpy takes a byte count, so this is 4 bytes per copied pixel.
+          int size = width * 4;
           for (d = 0; d < height; d++)
           {
             Common.MemCpy.Invoke(bix + d * bstride, rowBeginInt + d * astride, size);

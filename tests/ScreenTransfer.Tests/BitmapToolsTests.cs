@@ -54,6 +54,19 @@ namespace ScreenTransfer.Tests
                     }
                 }
 
+                // A source area clamped to 4 columns fills only 4 of the 8 destination columns.
+                using (RawBitmap clamped = new RawBitmap(8, 8, PixelFormat.Format32bppRgb))
+                {
+                    BitmapTools.CopyAndResizeBitmap(source, new Rectangle(4, 0, 8, 8), clamped, new Rectangle(0, 0, 8, 8));
+                    for (int y = 0; y < 8; y++)
+                    {
+                        for (int x = 0; x < 8; x++)
+                        {
+                            Assert.Equal(x < 4 ? Rgb(x + 4, y) : 0, Rgb(clamped, x, y));
+                        }
+                    }
+                }
+
                 BitmapTools.CopyAndResizeBitmap(source, half, new Rectangle(0, 0, 4, 4));
                 for (int y = 0; y < 4; y++)
                 {
