@@ -27,7 +27,7 @@ namespace ScreenTransfer
         public void Decode(Stream source)
         {
             byte[] cc = new byte[8];
-            source.Read(cc, 0, cc.Length);
+            ReadPayload(source, cc.Length).CopyTo(cc, 0);
             size = BitConverter.ToInt64(cc, 0);
             if (size < 0) size = 0;
             data = ReadPayload(source, size);

@@ -49,6 +49,21 @@ namespace ScreenTransfer.Tests
             Assert.Throws<InvalidDataException>(() => CursorPosition.Decode(cursor, 0, 8, out x, out y));
         }
 
+        /// <summary>
+        /// Hands out at most three bytes a read, as a network stream may.
+        /// </summary>
+        class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] buffer) : base(buffer)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 3));
+            }
+        }
+
         [Fact]
         public void ConcatenationStreamReadsBackEachMessageInOrder()
         {
@@ -60,8 +75,7 @@ namespace ScreenTransfer.Tests
                 writer.Write(message);
             }
 
-            channel.Position = 0;
-            ConcatenationStream reader = new ConcatenationStream(channel);
+            ConcatenationStream reader = new ConcatenationStream(new TrickleStream(channel.ToArray()));
             foreach (byte[] message in messages)
             {
                 Assert.Equal(message, reader.Read());
