@@ -49,6 +49,14 @@ namespace ScreenTransfer
             }
         }
 
+        public Int32 PacketIndex
+        {
+            get
+            {
+                return this.packetIndex;
+            }
+        }
+
         public byte[] PacketData
         {
             get

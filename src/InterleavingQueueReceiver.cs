@@ -28,9 +28,9 @@ namespace ScreenTransfer
             {
                 Queue<InterleavingPacket> q = this.packetQueue[key];
                 float qSize = this.packetQueue[key].Peek().PacketCount;
-                if( this.packetQueue[key].Count / qSize > this.expectedPacketSetLossRate )
+                if( this.packetQueue[key].Count / qSize >= 1 - this.expectedPacketSetLossRate )
                 {
-                    InterleavingPacket[] packetsPopup = q.ToArray();
+                    InterleavingPacket[] packetsPopup = q.OrderBy(p => p.PacketIndex).ToArray();
                     byte[][] packetData = new byte[packetsPopup.Length][];
                     for (int i=0; i < packetsPopup.Length; i++)
                     {

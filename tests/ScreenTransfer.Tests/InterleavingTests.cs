@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace ScreenTransfer.Tests
@@ -42,17 +43,19 @@ namespace ScreenTransfer.Tests
         }
 
         [Fact]
-        public void ReceiverWithALossRateWaitsForMoreThanThatShareOfASet()
+        public void ReceiverReleasesASetOnceAllButItsLossRateHasArrivedInIndexOrder()
         {
             InterleavingQueueSender sender = new InterleavingQueueSender();
-            InterleavingQueueReceiver receiver = new InterleavingQueueReceiver(0.5f);
-            sender.PushPackets(PacketSet(0, 4));
+            InterleavingQueueReceiver receiver = new InterleavingQueueReceiver(0.25f);
+            byte[][] set = PacketSet(0, 4);
+            sender.PushPackets(set);
+            byte[][] sent = { sender.PopPacket(), sender.PopPacket(), sender.PopPacket() };
 
-            receiver.PushPacket(sender.PopPacket());
-            receiver.PushPacket(sender.PopPacket());
+            receiver.PushPacket(sent[2]);
+            receiver.PushPacket(sent[0]);
             Assert.Null(receiver.PopPackets());
-            receiver.PushPacket(sender.PopPacket());
-            Assert.Equal(3, receiver.PopPackets().Length);
+            receiver.PushPacket(sent[1]);
+            Assert.Equal(set.Take(3), receiver.PopPackets());
         }
     }
 }
