@@ -101,11 +101,13 @@ namespace ScreenTransfer {
             // moves past both.
             for (int i = 0; i < drawBitMaps; i++) {
                 if (index > loadFrom.Length - 4) {
+                    bitMaps.ForEach(b => b.Dispose());
                     throw new InvalidDataException("");
                 }
                 int arrayLength = BitConverter.ToInt32(loadFrom, index);
                 index += 4;
                 if (arrayLength < 0 || arrayLength > loadFrom.Length - index) {
+                    bitMaps.ForEach(b => b.Dispose());
                     throw new InvalidDataException("");
                 }
                 // The stream wraps the buffer slice without closing. GDI+ needs the stream of an
@@ -116,7 +118,9 @@ namespace ScreenTransfer {
                     bitMaps.Add(tempb);
                 } catch (Exception e) {
                     Logging.LogError("Failed to decompress a change to the screen. The bitmap data is invalid.", "Exception Message: " + e.ToString());
-                    // Rethrows after logging, so a bad strip aborts the whole change set.
+                    // Rethrows after logging, so a bad strip aborts the whole change set; the strips
+                    // decoded before it are released.
+                    bitMaps.ForEach(b => b.Dispose());
                     throw;
                 }
                 index += arrayLength;
@@ -140,6 +144,7 @@ namespace ScreenTransfer {
                 source.Width = (int)bitMaps[i].Width;
                 BitmapTools.CopyAndResizeBitmap(bitMaps[i], rawDecompressedBitmap, source);
                 source.X += (int)source.Width;
+                bitMaps[i].Dispose();
             }
         }
 
