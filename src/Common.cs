@@ -53,7 +53,7 @@ namespace ScreenTransfer
         public unsafe delegate void delegateMemCpy(void* des, void* src, int bytes);
         public static delegateMemCpy MemCpy;
 
-        [DllImport("msvcrt.dll")]
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern unsafe int memcpy(void* b1, void* b2, int count);
 
         [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]

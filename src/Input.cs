@@ -76,7 +76,7 @@ namespace ScreenTransfer
         };
 
         [DllImport("user32.dll")]
-        public static extern byte VkKeyScan(char ch);
+        public static extern short VkKeyScan(char ch);
 
         [DllImport("user32.dll")]
         public static extern uint MapVirtualKey(uint uCode, uint uMapType);
