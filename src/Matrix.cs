@@ -103,13 +103,13 @@ namespace ScreenTransfer
                 {
                     for (int j = i + 1; j < n; j++)
                     {
-                        if (gis[i][j] == 0)
+                        if (gis[i][j] != 0)
                         {
                             for (int k = 0; k < n + m; k++)
                             {
                                 ushort tmp = gis[k][i];
                                 gis[k][i] = gis[k][j];
-                                gis[i][j] = tmp;
+                                gis[k][j] = tmp;
                             }
                         }
                     }
