@@ -28,6 +28,7 @@ namespace ScreenTransfer
                     case 8: gen = Convert.ToInt32("00" + kGF_Generator_16, 8); break;
                     case 16: gen = Convert.ToInt32("00" + kGF_Generator_32, 8); break;
                     default:
+                        kGF_Generator_power2ws--;
                         throw new ArgumentOutOfRangeException("KGF_Word_Size");
                 }
                 GFlog = (ushort*)Marshal.AllocHGlobal(x_to_w << 1);
