@@ -5,13 +5,13 @@ namespace ScreenTransfer
 {
     class InterleavingQueueSender
     {
-        private static Int64 PacketSetIdGeneratorSequence;
+        private Int64 PacketSetIdGeneratorSequence;
         private SortedList<long, Queue<InterleavingPacket>> packetQueue;
         private long nextPacketSetId;
 
         public InterleavingQueueSender()
         {
-            InterleavingQueueSender.PacketSetIdGeneratorSequence = 0;
+            this.PacketSetIdGeneratorSequence = 0;
             this.packetQueue = new SortedList<long, Queue<InterleavingPacket>>();
         }
 
@@ -54,8 +54,8 @@ namespace ScreenTransfer
                 interleavingPacket.PacketData = packets[i];
                 packetQueue.Enqueue(interleavingPacket);
             }
-            this.packetQueue.Add(InterleavingQueueSender.PacketSetIdGeneratorSequence, packetQueue);
-            InterleavingQueueSender.PacketSetIdGeneratorSequence = (InterleavingQueueSender.PacketSetIdGeneratorSequence + 1);
+            this.packetQueue.Add(this.PacketSetIdGeneratorSequence, packetQueue);
+            this.PacketSetIdGeneratorSequence = (this.PacketSetIdGeneratorSequence + 1);
         }
     }
 }
