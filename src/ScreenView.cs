@@ -309,8 +309,9 @@ namespace ScreenTransfer
 
         private void DrawOutlinedText(Graphics gr, string strText, Font font, Color color, Point position)
         {
-            gr.DrawString(strText, font, new SolidBrush(Color.Black), position.X + 1, position.Y + 1);
-            gr.DrawString(strText, font, new SolidBrush(color), position.X, position.Y);
+            gr.DrawString(strText, font, Brushes.Black, position.X + 1, position.Y + 1);
+            using(SolidBrush brush = new SolidBrush(color))
+                gr.DrawString(strText, font, brush, position.X, position.Y);
         }
 
         private void pbFullscreenWarning_Paint(object sender, PaintEventArgs e)
@@ -674,6 +675,7 @@ namespace ScreenTransfer
                 catch(Exception)
                 {
                     Trace.WriteLine("Error on texture update");
+                    surface.UnlockRectangle();
                     return;
                 }
                 surface.UnlockRectangle();
@@ -764,7 +766,9 @@ namespace ScreenTransfer
 
             dateLastDrawing = date;
 
+            Image imagePrevious = pbFullscreenWarning.Image;
             pbFullscreenWarning.Image = bmp.ToBitmap();
+            if(imagePrevious != null) imagePrevious.Dispose();
             pbFullscreenWarning.Refresh();
             pbFullscreenWarning.Invalidate();
         }
