@@ -6,10 +6,10 @@ namespace ScreenTransfer
     public unsafe class GFArithmetics
     {
         public static int x_to_w; //power(2, SingleWordSize)
-        static int kGF_Generator_power2ws = 0;
-        static int kGF_Generator_8 = 23;
-        static int kGF_Generator_16 = 435;
-        static int kGF_Generator_32 = 210013;
+        static int mTableRefCount = 0;
+        static int kGF_Generator_4 = 23;
+        static int kGF_Generator_8 = 435;
+        static int kGF_Generator_16 = 210013;
         public static ushort* GFlog = null;
         public static ushort* GFilog = null;
         private static object mLockObj = new object();
@@ -17,18 +17,18 @@ namespace ScreenTransfer
         {
             lock (mLockObj)
             {
-                kGF_Generator_power2ws++;
-                if (GFlog != null || kGF_Generator_power2ws != 1)
+                mTableRefCount++;
+                if (GFlog != null || mTableRefCount != 1)
                     return;
                 x_to_w = 1 << w; // calculates pow(2,w)
                 int gen, i;
                 switch (w)
                 {
-                    case 4: gen = Convert.ToInt32("00" + kGF_Generator_8, 8); break;
-                    case 8: gen = Convert.ToInt32("00" + kGF_Generator_16, 8); break;
-                    case 16: gen = Convert.ToInt32("00" + kGF_Generator_32, 8); break;
+                    case 4: gen = Convert.ToInt32("00" + kGF_Generator_4, 8); break;
+                    case 8: gen = Convert.ToInt32("00" + kGF_Generator_8, 8); break;
+                    case 16: gen = Convert.ToInt32("00" + kGF_Generator_16, 8); break;
                     default:
-                        kGF_Generator_power2ws--;
+                        mTableRefCount--;
                         throw new ArgumentOutOfRangeException("KGF_Word_Size");
                 }
                 GFlog = (ushort*)Marshal.AllocHGlobal(x_to_w << 1);
@@ -48,14 +48,14 @@ namespace ScreenTransfer
         {
             lock (mLockObj)
             {
-                if (kGF_Generator_power2ws == 1)
+                if (mTableRefCount == 1)
                 {
                     Marshal.FreeHGlobal((IntPtr)GFlog);
                     Marshal.FreeHGlobal((IntPtr)GFilog);
                     GFlog = null;
                     GFilog = null;
                 }
-                kGF_Generator_power2ws--;
+                mTableRefCount--;
             }
         }
         public static ushort Multiply(ushort a, ushort b)
