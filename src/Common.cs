@@ -33,7 +33,7 @@ namespace ScreenTransfer
         public static int PacketSize = 1450;//Ethernet max:1460 byte size = 1500 - 20(IP) - 8(UDP)-10(ours)
         public static int HighQualityDelay = 1000;//in milliseconds
         public static int Randomized = 1;//This says whether or not to randomize the packet order when sending to gain robustness when there are bursty losses.
-        private static double el = 0.5;//this decides how many FEC packets to send
+        private static double mParity = 0.5;//this decides how many FEC packets to send
         public static short mMaxPacketsPerEncoding = 128;
         /// <summary>
         /// client receiving timeout in seconds.
@@ -68,16 +68,15 @@ namespace ScreenTransfer
         {
             get
             {
-                return el;
+                return mParity;
             }
 
             set
             {
-                double value2 = value;
                 double max = (256 - MaxPacketsPerEncoding) / 256d;
-                if (value2 > max) value2 = max;
-                if (value2 < 0) value2 = 0;
-                el = value2;
+                if (value > max) value = max;
+                if (value < 0) value = 0;
+                mParity = value;
             }
         }
 
@@ -90,10 +89,9 @@ namespace ScreenTransfer
 
             set
             {
-                short value2 = value;
-                if (value2 > 128) value2 = 128;
-                if (value2 < 4) value2 = 4;
-                mMaxPacketsPerEncoding = value2;
+                if (value > 128) value = 128;
+                if (value < 4) value = 4;
+                mMaxPacketsPerEncoding = value;
                 Parity = Parity;
             }
         }
@@ -142,14 +140,13 @@ namespace ScreenTransfer
 
         public static UdpClient GetUdpClient(string aIp, int aPort, bool aReceive, bool aMulticast)
         {
-            int port = aPort;
             UdpClient vCl;
             if (aReceive)
             {
                 vCl = new UdpClient();
                 vCl.ExclusiveAddressUse = false;
                 vCl.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                vCl.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+                vCl.Client.Bind(new IPEndPoint(IPAddress.Any, aPort));
             }
             else
                 vCl = new UdpClient(0);//the number 0 is used to let OS to decide
