@@ -59,7 +59,7 @@ namespace ScreenTransfer
         private bool fDebugTrace = false;
 
         // Flag: the device could not be created (picture box display)
-        private bool fInitializing = false;
+        private bool fDeviceCreationFailed = false;
 
         // Render locking object
         private object oRenderLock; 
@@ -159,7 +159,7 @@ namespace ScreenTransfer
 
             texResized = null;
 
-            fInitializing = false;
+            fDeviceCreationFailed = false;
             dev = null;
             InitializeCaps();
             Logging.LogInformation(Logging.cs_uScreenTransfer, "Fin de ScreenView::ScreenView()");
@@ -223,7 +223,7 @@ namespace ScreenTransfer
             InitializeDevice(flags, deviceTypes, 3000);
 
             // Warning indicator
-            if(fInitializing)
+            if(fDeviceCreationFailed)
             {
                 Logging.LogInformation(Logging.cs_uScreenTransfer, "echec creation device - mode pictureBox visu");
                 // MinValue makes the first frame pass the one-second throttle in DrawToPictureBox.
@@ -280,10 +280,10 @@ namespace ScreenTransfer
         /// </summary>
         private void InitializeDevice(CreateFlags[] arrayCreateFlags, DeviceType[] arrayDeviceType, int iTimeOut)
         {
-            // On exit, fInitializing still true means no device could be created. The rest of the
-            // class then treats it as "picture box mode", not as "in progress".
-            fInitializing = true;
-            while(fInitializing && iTimeOut > 0)
+            // On exit, fDeviceCreationFailed still true means no device could be created, and the
+            // rest of the class then runs in picture box mode.
+            fDeviceCreationFailed = true;
+            while(fDeviceCreationFailed && iTimeOut > 0)
             {
                 // try to create the device with several caps
                 for(int iIndexDevice = 0; iIndexDevice < arrayCreateFlags.Length; iIndexDevice++)
@@ -295,7 +295,7 @@ namespace ScreenTransfer
                                          this,
                                          arrayCreateFlags[iIndexDevice],
                                          pp);
-                        fInitializing = false;
+                        fDeviceCreationFailed = false;
                         break;
                     }
                     catch(Exception)
@@ -425,8 +425,8 @@ namespace ScreenTransfer
 
             // Aspect ratios of both sizes; a zero height gives infinity or NaN, so callers must
             // pass non-empty sizes.
-            double dblResizeSrc = ((double)szOriginal.Width / (double)szOriginal.Height);
-            double dblResizeDest = ((double)szToResize.Width / (double)szToResize.Height);
+            double dblResizeSrc = ((double)szOriginal.Width / szOriginal.Height);
+            double dblResizeDest = ((double)szToResize.Width / szToResize.Height);
 
             // Source wider than target: keep the full height and trim the width. Example:
             // 1920x1080 against 1280x1024 (ratio 1.25) gives width 1350 and X = 960 - 675 = 285,
@@ -518,7 +518,7 @@ namespace ScreenTransfer
         private void CheckDevice()
         {
             // In picture box mode there is no device to check.
-            if(fInitializing) return;
+            if(fDeviceCreationFailed) return;
 
             // Check and reset share oRenderLock with rendering, so a reset never runs during a
             // frame.
@@ -570,7 +570,7 @@ namespace ScreenTransfer
             // true.
             if(bZeroSize) return;
 
-            if(fInitializing)
+            if(fDeviceCreationFailed)
             {
                 DrawToPictureBox(bmp);
                 return;
@@ -604,7 +604,7 @@ namespace ScreenTransfer
                         }
                         // OnPaint passes imgLastBmpSent itself. Copying a bitmap onto itself is
                         // skipped.
-                        if((object)imgLastBmpSent != (object)bmp)
+                        if(imgLastBmpSent != bmp)
                         {
                             BitmapTools.CopyBitmap(bmp, imgLastBmpSent);
                         }
@@ -664,8 +664,8 @@ namespace ScreenTransfer
 
                 try
                 {
-                    byte* dstImage = (byte*)(void*)dstData;
-                    byte* srcImage = (byte*)(void*)bmp.Scan0;
+                    byte* dstImage = (byte*)dstData;
+                    byte* srcImage = (byte*)bmp.Scan0;
                     // memory copying 
                     for(nY = 0; nY < bmp.Height; nY++)
                     {
@@ -685,7 +685,7 @@ namespace ScreenTransfer
         /// <summary>
         /// Upstream rendering of the texResized surface
         /// </summary>
-        /// <param name="SurfaceSource"></param>
+        /// <param name="surfSource"></param>
         private void RenderSurface(Surface surfSource)
         {
             if(bZeroSize)
@@ -781,7 +781,7 @@ namespace ScreenTransfer
 
             try
             {
-                if(fInitializing)
+                if(fDeviceCreationFailed)
                 {
                     base.OnPaint(pe);
                     return;
@@ -1040,11 +1040,11 @@ namespace ScreenTransfer
         }
 
         /// <summary>
-        /// Returns the outline of the converted position of the remote pointer
+        /// Returns the position of the local pointer converted to the remote screen
         /// </summary>
         /// <param name="point"></param>
         /// <returns></returns>
-        private PointF GetClientCoordsOfServerPos(Point point)
+        private PointF GetServerCoordsOfClientPos(Point point)
         {
             // Any zero dimension returns (0,0). This also keeps the ratios below from dividing by
             // zero.
@@ -1054,11 +1054,11 @@ namespace ScreenTransfer
             // centred letterbox. Example: an 800x600 control showing 1920x1080 takes the first
             // branch. The factor is 2.4, the drawn height is 450 and the vertical offset is 75, so
             // (400,300) maps to (960,540) and then to (0.5,0.5).
-            double dblMouseResizeDest = (double)szImageRd.Width / (double)szImageRd.Height;
+            double dblMouseResizeDest = (double)szImageRd.Width / szImageRd.Height;
             double x, y, dbldx, dbldy, dblFactor, dblDrawHeight, dblDrawWidth;
 
             // Original coordinates
-            double dblMouseResizeSrc = (double)Width / (double)Height;
+            double dblMouseResizeSrc = (double)Width / Height;
             x = point.X;
             y = point.Y;
 
@@ -1066,15 +1066,15 @@ namespace ScreenTransfer
             if(dblMouseResizeDest > dblMouseResizeSrc)
             {
                 // resize factor
-                dblFactor = (double)szImageRd.Width / (double)Width;
+                dblFactor = (double)szImageRd.Width / Width;
                 x *= dblFactor;
 
                 // size of the image with actual window's ratio
-                dblFactor = (double)(Width) / (double)szImageRd.Width;
-                dblDrawHeight = (double)(dblFactor * szImageRd.Height);
+                dblFactor = (double)Width / szImageRd.Width;
+                dblDrawHeight = dblFactor * szImageRd.Height;
 
                 // image display offset
-                dbldy = (double)Height - dblDrawHeight;
+                dbldy = Height - dblDrawHeight;
                 dbldy /= 2;
 
                 // Y after compensating for the image offset
@@ -1086,15 +1086,15 @@ namespace ScreenTransfer
             else
             {
                 // resize factor
-                dblFactor = (double)szImageRd.Height / (double)Height;
+                dblFactor = (double)szImageRd.Height / Height;
                 y *= dblFactor;
 
                 // size of the image with actual window's ratio
-                dblFactor = (double)(Height) / (double)szImageRd.Height;
-                dblDrawWidth = (double)(dblFactor * szImageRd.Width);
+                dblFactor = (double)Height / szImageRd.Height;
+                dblDrawWidth = dblFactor * szImageRd.Width;
 
                 // image display offset
-                dbldx = (double)Width - dblDrawWidth;
+                dbldx = Width - dblDrawWidth;
                 dbldx /= 2;
 
                 // Image taller than the control: bands appear left and right, so X is shifted by
@@ -1136,7 +1136,7 @@ namespace ScreenTransfer
         {
             // Queues a focus-lost marker so the remote side can react to the lost focus, for
             // example keys pressed before focus left may never get a key-up here.
-            KeyboardGetInput(1);
+            CustomAddInput(Input.CUSTOM_LOSTFOCUS);
         }
 
         #region Adding inputs
@@ -1158,9 +1158,8 @@ namespace ScreenTransfer
                 try
                 {
                     INPUT input = new INPUT();
-                    PointF point = GetClientCoordsOfServerPos(e.Location);
-                    // INPUT type 0 is a mouse event in the Win32 layout.
-                    input.type = 0;
+                    PointF point = GetServerCoordsOfClientPos(e.Location);
+                    input.type = Input.INPUT_MOUSE;
                     // The fraction is scaled to int.MaxValue, so 0.5 gives 1073741823. The
                     // receiving side must scale it back by the same constant.
                     input.mi.dx = (int)(point.X * int.MaxValue);
@@ -1168,9 +1167,8 @@ namespace ScreenTransfer
                     input.mi.dwExtraInfo = 0x524D;
                     input.mi.time = 0;
                     input.mi.mouseData = dwMouseData;
-                    // 0x8000 is the Win32 MOUSEEVENTF_ABSOLUTE flag, so dx and dy are read as
-                    // absolute positions rather than deltas.
-                    input.mi.dwFlags = dwMessage | 0x8000;
+                    // dx and dy are read as absolute positions rather than deltas.
+                    input.mi.dwFlags = dwMessage | Input.MOUSEEVENTF_ABSOLUTE;
                     alInputsQueue.Add(input);
                 }
                 finally
@@ -1180,7 +1178,7 @@ namespace ScreenTransfer
             }
         }
 
-        private void KeyboardGetInput(int Message)
+        private void CustomAddInput(int message)
         {
             try
             {
@@ -1195,9 +1193,9 @@ namespace ScreenTransfer
                     {
                         INPUT input = new INPUT();
                         // Types start above the Win32 range of 0 to 2, so the receiver can tell
-                        // these control entries from real input. LostFocus passes 1 and so queues
-                        // type 4 with no key data.
-                        input.type = 3 + Message;
+                        // these control entries from real input. LostFocus passes CUSTOM_LOSTFOCUS
+                        // and so queues type 4 with no key data.
+                        input.type = Input.INPUT_CUSTOM + message;
                         alInputsQueue.Add(input);
                     }
                     finally
@@ -1229,7 +1227,7 @@ namespace ScreenTransfer
                 try
                 {
                     INPUT input = new INPUT();
-                    input.type = 1; // keyboard input
+                    input.type = Input.INPUT_KEYBOARD;
                     // Only the virtual key code is sent. wScan stays 0, so the remote side relies
                     // on the code alone.
                     input.ki.wVk = (ushort)e.KeyValue;
@@ -1272,7 +1270,7 @@ namespace ScreenTransfer
         void ScreenView_VMouseWheel(object sender, MouseEventArgs e)
         {
             // Delta goes as mouseData, with its sign and size as Windows Forms reports them.
-            MouseAddInput((int)Input.MOUSEEVENTF_WHEEL, e, e.Delta);
+            MouseAddInput(Input.MOUSEEVENTF_WHEEL, e, e.Delta);
         }
 
         /// <summary>
@@ -1288,23 +1286,23 @@ namespace ScreenTransfer
             switch(e.Button)
             {
                 case MouseButtons.Left:
-                    inputType = (int)Input.MOUSEEVENTF_LEFTUP;
+                    inputType = Input.MOUSEEVENTF_LEFTUP;
                     break;
                 case MouseButtons.Right:
-                    inputType = (int)Input.MOUSEEVENTF_RIGHTUP;
+                    inputType = Input.MOUSEEVENTF_RIGHTUP;
                     break;
                 case MouseButtons.Middle:
-                    inputType = (int)Input.MOUSEEVENTF_MIDDLEUP;
+                    inputType = Input.MOUSEEVENTF_MIDDLEUP;
                     break;
                 case MouseButtons.XButton1:
                     // For X buttons, mouseData carries 1 or 2 to name the button, as Win32 expects
                     // with MOUSEEVENTF_XUP and MOUSEEVENTF_XDOWN.
                     input = 1;
-                    inputType = (int)Input.MOUSEEVENTF_XUP;
+                    inputType = Input.MOUSEEVENTF_XUP;
                     break;
                 case MouseButtons.XButton2:
                     input = 2;
-                    inputType = (int)Input.MOUSEEVENTF_XUP;
+                    inputType = Input.MOUSEEVENTF_XUP;
                     break;
                 default:
                     return;
@@ -1325,22 +1323,22 @@ namespace ScreenTransfer
             switch(e.Button)
             {
                 case MouseButtons.Left:
-                    inputType = (int)Input.MOUSEEVENTF_LEFTDOWN;
+                    inputType = Input.MOUSEEVENTF_LEFTDOWN;
                     break;
                 case MouseButtons.Right:
-                    inputType = (int)Input.MOUSEEVENTF_RIGHTDOWN;
+                    inputType = Input.MOUSEEVENTF_RIGHTDOWN;
                     break;
                 case MouseButtons.Middle:
-                    inputType = (int)Input.MOUSEEVENTF_MIDDLEDOWN;
+                    inputType = Input.MOUSEEVENTF_MIDDLEDOWN;
                     break;
                 case MouseButtons.XButton1:
                     // Same X button encoding as in MouseUp.
                     input = 1;
-                    inputType = (int)Input.MOUSEEVENTF_XDOWN;
+                    inputType = Input.MOUSEEVENTF_XDOWN;
                     break;
                 case MouseButtons.XButton2:
                     input = 2;
-                    inputType = (int)Input.MOUSEEVENTF_XDOWN;
+                    inputType = Input.MOUSEEVENTF_XDOWN;
                     break;
                 default:
                     return;
@@ -1370,7 +1368,7 @@ namespace ScreenTransfer
                     BeginMouseMove = dtNow;
                     pointPrevMove = e.Location;
 
-                    MouseAddInput((int)Input.MOUSEEVENTF_MOVE, e, 0);
+                    MouseAddInput(Input.MOUSEEVENTF_MOVE, e, 0);
                 }
             }
         }
@@ -1382,7 +1380,7 @@ namespace ScreenTransfer
         /// <param name="e"></param>
         void ScreenView_KeyUp(object sender, KeyEventArgs e)
         {
-            KeyboardAddInput((int)Input.KEYEVENTF_KEYUP, e);
+            KeyboardAddInput(Input.KEYEVENTF_KEYUP, e);
         }
 
         /// <summary>
@@ -1395,8 +1393,7 @@ namespace ScreenTransfer
             if(fDebugTrace)
                 System.Diagnostics.Trace.WriteLine(e.KeyValue.ToString());
 
-            // 0 in dwFlags means key down.
-            KeyboardAddInput(0, e);
+            KeyboardAddInput(Input.KEYEVENTF_KEYDOWN, e);
 
             // KeyPressed fires even when capture is off, because queuing and notification are
             // independent.
