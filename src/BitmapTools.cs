@@ -619,8 +619,8 @@ namespace ScreenTransfer
       int bwidth = b.Width;
       int bheight = b.Height;
 
-      int* ah = (int*)(void*)d.Scan0;
-      int* ba = (int*)(void*)c.Scan0;
+      int* ah = (int*)d.Scan0;
+      int* ba = (int*)c.Scan0;
 
       int aidy = d.Stride >> 2;
       y = c.Stride >> 2;
@@ -685,12 +685,12 @@ namespace ScreenTransfer
       //
       // Focus on the inner loop.
 
-      double rx = (double)a.Width / (double)width;
-      double ry = (double)a.Height / (double)height;
+      double rx = (double)a.Width / width;
+      double ry = (double)a.Height / height;
 
-      int* caccess = (int*)(void*)a.Scan0;
+      int* caccess = (int*)a.Scan0;
       int* ca2;
-      int* ba = (int*)(void*)b.Scan0;
+      int* ba = (int*)b.Scan0;
 
       int[] rlistx = new int[width];
       for (i = 0; i < width; i++)
@@ -759,8 +759,8 @@ namespace ScreenTransfer
       int swidth = a.Width;
       int sheight = a.Height;
       // These are the source pixels per destination pixel in each direction.
-      double xd = (double)swidth / (double)width;
-      double yd = (double)sheight / (double)height;
+      double xd = (double)swidth / width;
+      double yd = (double)sheight / height;
       int ystart;
       double e, d, f;
       int cOff2;
@@ -771,7 +771,7 @@ namespace ScreenTransfer
       //
       // Focus on the inner loop.
 
-      int* caccess = (int*)(void*)a.Scan0;
+      int* caccess = (int*)a.Scan0;
       byte* iab, iaa;
       int[] rlistx = new int[width];
       for (jj = 0; jj < width; jj++)
@@ -826,7 +826,7 @@ namespace ScreenTransfer
               *(((byte*)&bb1) + c) = (byte)(iab[c] * f2 + iaa[c] * (1 - f2));
             }
           }
-          *(((int*)(void*)b.Scan0) + offset + j) = bb1;
+          *(((int*)b.Scan0) + offset + j) = bb1;
         }
       }
     }

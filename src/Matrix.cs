@@ -229,8 +229,7 @@ namespace ScreenTransfer
                 ushort tmp = m1[i][i];
                 for (int j = i; j < n + n; j++)
                 {
-                    ushort t = GFArithmetics.Divide(m1[i][j], tmp);
-                    m1[i][j] = t;
+                    m1[i][j] = GFArithmetics.Divide(m1[i][j], tmp);
                 }
             }
             for (int i = 0; i < n; i++)
@@ -288,8 +287,6 @@ namespace ScreenTransfer
         public static void GaussJordanElimination(ushort[][] matrix)
         {
             int m = matrix.Length;
-
-            int n = matrix[0].Length;
 
             // Pivot positions run over the row count, so the matrix must have at least as many
             // columns as rows.

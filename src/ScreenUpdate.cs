@@ -31,7 +31,7 @@ namespace ScreenTransfer {
             // pack the bits in the stride to form a map
             int[] powers = new int[8];
             for (int i = 0; i < 8; ++i) {
-                powers[i] = (int)Math.Pow(2d, (double)i);
+                powers[i] = (int)Math.Pow(2d, i);
             }
             for (int s = 0; s < strideLength; s++) {
                 int power;
@@ -114,8 +114,7 @@ namespace ScreenTransfer {
                 // image loaded this way to stay open for the image's lifetime.
                 MemoryStream bitMapData = new MemoryStream(loadFrom, index, arrayLength);
                 try {
-                    Bitmap tempb = (Bitmap)Bitmap.FromStream(bitMapData, false, false);
-                    bitMaps.Add(tempb);
+                    bitMaps.Add((Bitmap)Bitmap.FromStream(bitMapData, false, false));
                 } catch (Exception e) {
                     Logging.LogError("Failed to decompress a change to the screen. The bitmap data is invalid.", "Exception Message: " + e.ToString());
                     // Rethrows after logging, so a bad strip aborts the whole change set; the strips
@@ -141,9 +140,9 @@ namespace ScreenTransfer {
             Rectangle source = new Rectangle(0, 0, 0, bitMaps[0].Height);
             rawDecompressedBitmap = new RawBitmap(width, bitMaps[0].Height, PixelFormat.Format32bppRgb);
             for (int i = 0; i < drawBitMaps; i++) {
-                source.Width = (int)bitMaps[i].Width;
+                source.Width = bitMaps[i].Width;
                 BitmapTools.CopyAndResizeBitmap(bitMaps[i], rawDecompressedBitmap, source);
-                source.X += (int)source.Width;
+                source.X += source.Width;
                 bitMaps[i].Dispose();
             }
         }
@@ -163,8 +162,8 @@ namespace ScreenTransfer {
             }
             // The block grid comes from the destination size. For example, 1000 pixels with
             // 64-pixel blocks gives 16 columns, and the last one is partial.
-            int changeStride = (int)Math.Ceiling((double)destination.Width / (double)blockSizeDestination);
-            int changeMapHeight = (int)Math.Ceiling((double)destination.Height / (double)blockSizeDestination);
+            int changeStride = (int)Math.Ceiling((double)destination.Width / blockSizeDestination);
+            int changeMapHeight = (int)Math.Ceiling((double)destination.Height / blockSizeDestination);
             // Multiplies as long so the product cannot overflow. The map must have an entry for
             // every block in the grid.
             if ((long)changeStride * (long)changeMapHeight > changeMap.Length) {
