@@ -39,7 +39,7 @@ namespace ScreenTransfer {
         static extern int PostMessage(IntPtr hWnd, int wMsg, int wParam, int lParam);
 
         [DllImport("user32.dll")]
-        static extern IntPtr OpenDesktop(string hDsektop, int Flags, bool Inherit, uint DesiredAccess);
+        static extern IntPtr OpenDesktop(string lpszDesktop, int Flags, bool Inherit, uint DesiredAccess);
 
         [DllImport("user32.dll")]
         static extern bool CloseDesktop(IntPtr hDesktop);
@@ -58,9 +58,9 @@ namespace ScreenTransfer {
         public static bool IsScreenSaverActive() {
             // Starts at 1, so if the call does not write the value, the screen saver is reported
             // as active.
-            int IsScreenSaverActive = 1;
-            SystemParametersInfo(0x0072, 0, ref IsScreenSaverActive, 0);
-            return (IsScreenSaverActive == 1);
+            int active = 1;
+            SystemParametersInfo(0x0072, 0, ref active, 0);
+            return (active == 1);
         }
 
         public static void KillScreenSaver() {
@@ -81,8 +81,8 @@ namespace ScreenTransfer {
                 CloseDesktop(hDesktop);
             } else{
                 // Without that desktop, the foreground window is taken to be the screen saver.
-                IntPtr caption = GetForegroundWindow();
-                PostMessage(caption, WM_CLOSE, 0, 0);
+                IntPtr foregroundWindow = GetForegroundWindow();
+                PostMessage(foregroundWindow, WM_CLOSE, 0, 0);
             }
             // Polls at most ten times, 100 ms apart. The call waits up to about one second and
             // returns as soon as the screen saver no longer reports active.
