@@ -11,7 +11,7 @@ namespace ScreenTransfer
         /// unsafe looking, but secure libraray that copies, and maybe transforms Image
         /// </summary>
         [DllImport("user32.dll")]
-        public static extern IntPtr CopyImage(IntPtr handle, int a, int w, int h, int b);
+        public static extern IntPtr CopyImage(IntPtr handle, int type, int w, int h, int flags);
 
         public struct POINT
         {
